@@ -1,7 +1,7 @@
 using System.Drawing;
 using appupdatercommon.ui.controls;
 
-namespace valrorel
+namespace appupdater.uicontrols
 {
     public class DSmartButton : AbstractSmartButton
     {

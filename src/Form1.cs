@@ -5,13 +5,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using appupdatercommon.Diagnostics;
-using appupdatercommon.exceptions;
-using appupdatercommon.ext;
-using appupdatercommon.services;
 using appupdatercommon.utilities;
 using appupdater.uicontrols;
-using appupdatercommon.contracts.strings;
 
 namespace valrorel
 {
