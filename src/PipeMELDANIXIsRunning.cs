@@ -45,7 +45,7 @@ namespace valrorel
                     if (fs != null)
                         new Thread (pts).Start (fs);
                 }
-                else
+                else if (fs != null)
                 {
                     fs.Close ();
                 }
