@@ -928,13 +928,12 @@ namespace valrorel
 
         private bool InstallOldToolbar()
         {
-            // This result is used without a null check, unlike the other registry opens in this
-            // class.
+            // A missing key, like missing values, leaves nothing to install.
             RegistryReader readerAtRoot = RegistryReader.Open(Registry.Hive.HiveCurrentUser, InstallRegRoot);
 
             //Get toolbar
-            string toolbarFileName = readerAtRoot.Read<string>("ToolbarDll", (string)null);
-            string progRoot = readerAtRoot.Read<string>("ProgRoot", (string)null);
+            string toolbarFileName = readerAtRoot?.Read<string>("ToolbarDll", (string)null);
+            string progRoot = readerAtRoot?.Read<string>("ProgRoot", (string)null);
             Logger.Instance.Info("Installing toolbar located at: " + progRoot + toolbarFileName);
 
             // Missing ToolbarDll or ProgRoot values count as success with nothing to install. The
