@@ -1,0 +1,125 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace valrorel.tests
+{
+    /// <summary>
+    /// One test's world: the registry (HOME and MONO_REGISTRY_PATH, set by test.sh for the whole run) cleared of
+    /// the tool's keys, an empty backup folder, and an install folder holding the launcher stand-ins, recorded as
+    /// ProgRoot. Runs the built tool as a user starts it.
+    /// </summary>
+    public class Sandbox
+    {
+        public const string BaseKey = @"SOFTWARE\MelvaTo\PCDr";
+        public const string RollbackKey = BaseKey + @"\RollbackData";
+        public const string RunOnceKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
+        public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Sandbox).Assembly.CodeBase).LocalPath), "../../../.."));
+        public static readonly string ToolDir = Path.Combine(RepoRoot, "src/bin/Debug/net48");
+        public static readonly string BackupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PCDr/tempRollBack");
+        private static readonly string LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelvaTo/Installer/Logs/valrorel.log");
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "valrorel-tests", Guid.NewGuid().ToString("N"));
+        public readonly string Install;
+
+        public Sandbox()
+        {
+            Assert.NotNull(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"));
+            Install = Path.Combine(Root, "install") + "/";
+            Directory.CreateDirectory(Install);
+            foreach (string exe in new[] { "uaclauncher.exe", "applauncher.exe" })
+            {
+                File.Copy(Path.Combine(RepoRoot, "stubs/launcher/bin/Debug/net48/launcher.exe"), Install + exe);
+            }
+            if (Directory.Exists(BackupDir))
+            {
+                Directory.Delete(BackupDir, true);
+            }
+            File.Delete(LogFile);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\MelvaTo", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\MelvaTo", false);
+            Registry.LocalMachine.DeleteSubKeyTree(RunOnceKey, false);
+            // The root is given as /./<folder>/: the tool restores under its first three characters.
+            SetValue(Registry.LocalMachine, BaseKey, "ProgRoot", "/." + Install);
+        }
+
+        public static void SetValue(RegistryKey hive, string key, string name, object value)
+        {
+            using (RegistryKey opened = hive.CreateSubKey(key))
+            {
+                opened.SetValue(name, value);
+                opened.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Reads a value as it is now on disk, or null when there is none.
+        /// </summary>
+        public static object GetValue(RegistryKey hive, string key, string name)
+        {
+            using (RegistryKey opened = hive.OpenSubKey(key))
+            {
+                return opened == null ? null : opened.GetValue(name);
+            }
+        }
+
+        /// <summary>
+        /// Writes a file in the backup folder, at a path relative to it.
+        /// </summary>
+        public static void Backup(string relativePath, string content)
+        {
+            string path = Path.Combine(BackupDir, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+        }
+
+        /// <summary>
+        /// The starts of launcher stand-ins in the install folder, one line each, once there is one.
+        /// </summary>
+        public string Launched
+        {
+            get { return WaitForFile(Install + "launched.txt"); }
+        }
+
+        /// <summary>
+        /// Returns the file's text once it has some: programs that the tool starts go on after it exits.
+        /// </summary>
+        public static string WaitForFile(string path)
+        {
+            for (int i = 0; i < 100 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        public static string Log
+        {
+            get { return File.ReadAllText(LogFile); }
+        }
+
+        /// <summary>
+        /// Runs a program under Mono as the start command does, waits for it and returns its exit code.
+        /// </summary>
+        public static int Run(string exe, string arguments)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["PATH"] = Path.Combine(RepoRoot, "stubs/reg/bin/Debug/net48") + ":" + start.EnvironmentVariables["PATH"];
+            using (Process process = Process.Start(start))
+            {
+                Assert.True(process.WaitForExit(120000), exe + " did not exit");
+                return process.ExitCode;
+            }
+        }
+
+        public int RunTool(string arguments)
+        {
+            return Run(Path.Combine(ToolDir, "valrorel.exe"), arguments);
+        }
+    }
+}
