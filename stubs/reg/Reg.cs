@@ -86,27 +86,22 @@ static class Reg
 
     private static RegistryKey Open(string path, bool create)
     {
-        int split = path.IndexOf('\\');
-        string subKey = split < 0 ? "" : path.Substring(split + 1);
-        RegistryKey root;
-        switch ((split < 0 ? path : path.Substring(0, split)).ToUpperInvariant())
+        var roots = new[]
         {
-            case "HKLM":
-            case "HKEY_LOCAL_MACHINE":
-                root = Registry.LocalMachine;
-                break;
-            case "HKCU":
-            case "HKEY_CURRENT_USER":
-                root = Registry.CurrentUser;
-                break;
-            case "HKCR":
-            case "HKEY_CLASSES_ROOT":
-                root = Registry.ClassesRoot;
-                break;
-            default:
-                throw new ArgumentException("Invalid key name: " + path);
+            Tuple.Create("HKEY_LOCAL_MACHINE", Registry.LocalMachine), Tuple.Create("HKLM", Registry.LocalMachine),
+            Tuple.Create("HKEY_CURRENT_USER", Registry.CurrentUser), Tuple.Create("HKCU", Registry.CurrentUser),
+            Tuple.Create("HKEY_CLASSES_ROOT", Registry.ClassesRoot), Tuple.Create("HKCR", Registry.ClassesRoot)
+        };
+        foreach (var root in roots)
+        {
+            if (path.StartsWith(root.Item1, StringComparison.OrdinalIgnoreCase))
+            {
+                // Mono's Process.Start drops each backslash outside quotes: "HKCR\CLSID" arrives as "HKCRCLSID".
+                string subKey = path.Substring(root.Item1.Length).TrimStart('\\');
+                return create ? root.Item2.CreateSubKey(subKey) : root.Item2.OpenSubKey(subKey);
+            }
         }
-        return create ? root.CreateSubKey(subKey) : root.OpenSubKey(subKey);
+        throw new ArgumentException("Invalid key name: " + path);
     }
 
     private static bool Holds(RegistryKey key, string data)
