@@ -68,11 +68,11 @@ namespace valrorel.tests
         }
 
         /// <summary>
-        /// Writes a file in the backup folder, at a path relative to it.
+        /// Writes the backup of a file: the tool restores it to its path in the backup folder, taken from the root.
         /// </summary>
-        public static void Backup(string relativePath, string content)
+        public static void Backup(string restoredPath, string content)
         {
-            string path = Path.Combine(BackupDir, relativePath);
+            string path = Path.Combine(BackupDir, restoredPath.TrimStart('/'));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
         }
@@ -103,23 +103,55 @@ namespace valrorel.tests
         }
 
         /// <summary>
-        /// Runs a program under Mono as the start command does, waits for it and returns its exit code.
+        /// Runs a program under Mono as the start command does, with the driver's steps if it is the driver, checks
+        /// that it exits 0 unless told not to, and returns what it wrote.
         /// </summary>
-        public static int Run(string exe, string arguments)
+        public static string Run(string exe, string arguments, string clicks = "", bool checkExitCode = true)
         {
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false };
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["PATH"] = Path.Combine(RepoRoot, "stubs/reg/bin/Debug/net48") + ":" + start.EnvironmentVariables["PATH"];
+            start.EnvironmentVariables["VALROREL_CLICKS"] = clicks;
             using (Process process = Process.Start(start))
             {
-                Assert.True(process.WaitForExit(120000), exe + " did not exit");
-                return process.ExitCode;
+                var output = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(120000))
+                {
+                    process.Kill();
+                    Assert.Fail(exe + " did not exit: " + output.Result);
+                }
+                Assert.True(!checkExitCode || process.ExitCode == 0, exe + " exited with " + process.ExitCode + ": " + output.Result);
+                return output.Result;
             }
         }
 
-        public int RunTool(string arguments)
+        public string RunTool(string arguments)
         {
             return Run(Path.Combine(ToolDir, "valrorel.exe"), arguments);
+        }
+
+        /// <summary>
+        /// A copy of the built tool in this sandbox, with the test driver beside it.
+        /// </summary>
+        public string CopyTool()
+        {
+            string tool = Path.Combine(Root, "tool");
+            Directory.CreateDirectory(tool);
+            foreach (string file in Directory.GetFiles(ToolDir))
+            {
+                File.Copy(file, Path.Combine(tool, Path.GetFileName(file)), true);
+            }
+            File.Copy(Path.Combine(RepoRoot, "tests/driver/bin/Debug/net48/driver.exe"), Path.Combine(tool, "driver.exe"), true);
+            return tool;
+        }
+
+        /// <summary>
+        /// Runs the tool with the arguments through the driver, which clicks as the steps say ("State=Yes,..."), and
+        /// returns the views it saw before each click.
+        /// </summary>
+        public string[] Click(string arguments, string steps)
+        {
+            return Run(Path.Combine(CopyTool(), "driver.exe"), arguments, steps).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 }
