@@ -510,13 +510,18 @@ namespace valrorel
                 string folder = DownloadAULUtility.Download(resources, ref errors);
 
                 // Only the first download error is stored as the fail reason. The state check
-                // keeps a second report from being written once Error is already set.
+                // keeps a second report from being written once Error is already set, and a
+                // failed download never goes on to check or start a launcher left in the folder.
                 if (errors.Count > 0 && state != ApplicationState.Error)
                 {
                     Logger.Instance.Info("Download errors.");
                     SetApplicationState(ApplicationState.Error);
                     RollbackUtility.WriteReg(failedRegNoRoot, "AULDownloadFailReason", errors[0]);
                     RollbackUtility.WriteReg(failedRegNoRoot, "AULDownloadSuccess", Boolean.FalseString);
+                    return;
+                }
+                if (errors.Count > 0)
+                {
                     return;
                 }
 
