@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Microsoft.Win32;
 using Xunit;
 
@@ -23,7 +25,12 @@ namespace valrorel.tests
         public static readonly string BackupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PCDr/tempRollBack");
         private static readonly string LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelvaTo/Installer/Logs/valrorel.log");
 
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "valrorel-tests", Guid.NewGuid().ToString("N"));
+        /// <summary>
+        /// Where the tool downloads aulauncher.exe, and where that launcher records its start.
+        /// </summary>
+        public static readonly string TempDir = Path.GetTempPath();
+
+        public readonly string Root = Path.Combine(TempDir, "valrorel-tests", Guid.NewGuid().ToString("N"));
         public readonly string Install;
 
         public Sandbox()
@@ -40,6 +47,8 @@ namespace valrorel.tests
                 Directory.Delete(BackupDir, true);
             }
             File.Delete(LogFile);
+            File.Delete(TempDir + "aulauncher.exe");
+            File.Delete(TempDir + "launched.txt");
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\MelvaTo", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\MelvaTo", false);
             Registry.LocalMachine.DeleteSubKeyTree(RunOnceKey, false);
@@ -131,18 +140,40 @@ namespace valrorel.tests
         }
 
         /// <summary>
-        /// A copy of the built tool in this sandbox, with the test driver beside it.
+        /// This sandbox's copy of the built tool, with the test driver beside it, made at the first call.
         /// </summary>
         public string CopyTool()
         {
             string tool = Path.Combine(Root, "tool");
-            Directory.CreateDirectory(tool);
-            foreach (string file in Directory.GetFiles(ToolDir))
+            if (!Directory.Exists(tool))
             {
-                File.Copy(file, Path.Combine(tool, Path.GetFileName(file)), true);
+                Directory.CreateDirectory(tool);
+                foreach (string file in Directory.GetFiles(ToolDir))
+                {
+                    File.Copy(file, Path.Combine(tool, Path.GetFileName(file)));
+                }
+                File.Copy(Path.Combine(RepoRoot, "tests/driver/bin/Debug/net48/driver.exe"), Path.Combine(tool, "driver.exe"));
             }
-            File.Copy(Path.Combine(RepoRoot, "tests/driver/bin/Debug/net48/driver.exe"), Path.Combine(tool, "driver.exe"), true);
             return tool;
+        }
+
+        /// <summary>
+        /// Sets a setting in the tool's copy, or removes it when the value is null.
+        /// </summary>
+        public void SetSetting(string name, string value)
+        {
+            string file = Path.Combine(CopyTool(), "settings_valrorel.xml");
+            XDocument settings = XDocument.Load(file);
+            XElement setting = settings.Root.Elements().Single(element => (string)element.Attribute("name") == name);
+            if (value == null)
+            {
+                setting.Remove();
+            }
+            else
+            {
+                setting.Value = value;
+            }
+            settings.Save(file);
         }
 
         /// <summary>

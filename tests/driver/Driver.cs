@@ -1,9 +1,10 @@
 // Test helper: runs valrorel in this process as valrorel.exe runs (Program.Main, with this process's
 // arguments, from this folder, which holds a copy of the tool) and acts as its user. The variable
-// VALROREL_CLICKS lists steps "<state>=<Yes|No|Link>": for each, it waits until the window has shown
-// that state, writes what the window shows to standard output, then clicks that button, or the
-// error view's link; after the last step the window must close. A line a step: state|title, its font, size and colour|message|Yes button, or -
-// when hidden|No button|progress bar style, or - when hidden|right to left|window size.
+// VALROREL_CLICKS lists steps "<state>=<Yes|No|None>[@<ms>]": for each, it waits until the window has
+// shown that state, and for the milliseconds given, writes what the window shows to standard output,
+// then clicks that button, or none; after the last step the window must close. A line a step:
+// state|title, its font, size and colour|message|Yes button, or - when hidden|No button|progress bar
+// style, or - when hidden|right to left|window size, then for the error view |link <start>+<length> <url>.
 using System;
 using System.Drawing;
 using System.IO;
@@ -25,8 +26,9 @@ static class Driver
     {
         foreach (string step in Environment.GetEnvironmentVariable("VALROREL_CLICKS").Split(','))
         {
-            string[] parts = step.Split('=');
+            string[] parts = step.Split('=', '@');
             Form form = WaitFor(parts[0]);
+            Thread.Sleep(parts.Length > 2 ? int.Parse(parts[2]) : 0);
             form.Invoke((MethodInvoker)(() =>
             {
                 Console.WriteLine(View(form));
@@ -48,7 +50,8 @@ static class Driver
         for (int tries = 0, seen = 0; tries < 6000; tries++)
         {
             Form form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
-            seen = form != null && State(form) == state && Find(form, "MessageLabel").Text != "Message" ? seen + 1 : 0;
+            // Read from this thread, the error view can be between taking the message away and adding its link.
+            seen = form != null && State(form) == state && Array.Exists(form.Controls.Find("MessageLabel", true), label => label.Text != "Message") ? seen + 1 : 0;
             if (seen == 5)
             {
                 return form;
@@ -72,24 +75,24 @@ static class Driver
 
     private static string View(Form form)
     {
+        Control message = Find(form, "MessageLabel");
         Control yes = Find(form, "YesButton");
         var bar = (ProgressBar)Find(form, "pBar");
         Control title = Find(form, "TitleLabel");
         return string.Join("|", State(form), title.Text + " " + title.Font.Name + " " + title.Font.SizeInPoints + " " + ColorTranslator.ToHtml(title.ForeColor),
-                           Find(form, "MessageLabel").Text, yes.Visible ? yes.Text : "-",
+                           message.Text, yes.Visible ? yes.Text : "-",
                            Find(form, "NoButton").Text, bar.Visible ? bar.Style.ToString() : "-", form.RightToLeft,
-                           form.ClientSize.Width + "x" + form.ClientSize.Height);
+                           form.ClientSize.Width + "x" + form.ClientSize.Height) + Link(message as LinkLabel);
+    }
+
+    private static string Link(LinkLabel label)
+    {
+        return label == null ? "" : string.Format("|link {0}+{1} {2}", label.Links[0].Start, label.Links[0].Length, label.Links[0].LinkData);
     }
 
     private static void Click(Form form, string what)
     {
-        if (what == "Link")
-        {
-            var link = (LinkLabel)Find(form, "MessageLabel");
-            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-        }
-        else
+        if (what != "None")
         {
             ((Button)Find(form, what + "Button")).PerformClick();
         }
