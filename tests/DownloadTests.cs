@@ -49,7 +49,7 @@ namespace valrorel.tests
         [Fact]
         public void AFailedDownloadShowsTheManualDownloadLinkAndRecordsWhy()
         {
-            var launcher = File.ReadAllBytes(Path.Combine(Sandbox.RepoRoot, "stubs/launcher/bin/Debug/net48/launcher.exe"));
+            var launcher = File.ReadAllBytes(Sandbox.Launcher);
             var cases = new[]
             {
                 new { Answer = Server.Status(500), Reason = "System.Net.WebException" },
@@ -77,7 +77,7 @@ namespace valrorel.tests
             using (var server = new Server(Server.Status(500, 1500), Server.Status(404)))
             {
                 Sandbox sandbox = FailingRepair(server);
-                File.Copy(Path.Combine(Sandbox.RepoRoot, "stubs/launcher/bin/Debug/net48/launcher.exe"), Sandbox.TempDir + "aulauncher.exe");
+                File.Copy(Sandbox.Launcher, Sandbox.TempDir + "aulauncher.exe");
 
                 string[] views = sandbox.Click("-repairautorun -showDownloadRequired",
                                                "DownloadRequired=Yes,DownloadInProgress=No,DownloadCancelled=Yes,Error=No@3000");

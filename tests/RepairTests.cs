@@ -21,7 +21,7 @@ namespace valrorel.tests
             Sandbox.Backup(sandbox.Install + "a.dll", "old");
 
             Assert.Equal(new[] { RepairPrompt + "No|588x328" }, sandbox.Click("", "RollbackRequired=No"));
-            Assert.True(File.Exists(Path.Combine(Sandbox.BackupDir, sandbox.Install.TrimStart('/'), "a.dll")));
+            Assert.True(File.Exists(Sandbox.BackupOf(sandbox.Install + "a.dll")));
             Assert.False(File.Exists(sandbox.Install + "launched.txt"));
 
             string language = System.Environment.GetEnvironmentVariable("LC_ALL");
@@ -97,7 +97,7 @@ namespace valrorel.tests
             Assert.Equal("2.0", Sandbox.GetValue(Registry.CurrentUser, slot, "InstallVersion"));
             // Files in a folder go before its subfolders: first.txt was restored, a.dll's backup stays.
             Assert.Equal("old first", File.ReadAllText(install + "first.txt"));
-            string backup = Path.Combine(Sandbox.BackupDir, install.TrimStart('/'));
+            string backup = Sandbox.BackupOf(install);
             Assert.False(File.Exists(backup + "first.txt"));
             Assert.True(File.Exists(backup + "bin/a.dll"));
             Assert.False(File.Exists(install + "launched.txt"));
@@ -116,7 +116,7 @@ namespace valrorel.tests
 
             Assert.Equal("RollbackInProgress|" + Title + "|Restoring the previous version...|-|Cancel|Continuous|No|588x328", views[1]);
             Assert.Equal("RepairCancelled|" + Title + "|The repair was cancelled. Repair now, or exit.|Repair|Exit|-|No|588x328", views[2]);
-            Assert.True(Directory.GetFiles(Path.Combine(Sandbox.BackupDir, sandbox.Install.TrimStart('/'), "many")).Length > 0);
+            Assert.True(Directory.GetFiles(Sandbox.BackupOf(sandbox.Install + "many")).Length > 0);
             Assert.Null(Registry.CurrentUser.OpenSubKey(Sandbox.RollbackKey + @"\0"));
         }
 
@@ -132,7 +132,7 @@ namespace valrorel.tests
 
             // Mono's Process.Start drops the backslashes of "%SystemRoot%\System32\shutdown.exe".
             Assert.Equal("applauncher.exe %SystemRoot%System32shutdown.exe -r -t 0\n", sandbox.Launched);
-            Assert.True(File.Exists(Path.Combine(Sandbox.BackupDir, sandbox.Install.TrimStart('/'), "a.dll")));
+            Assert.True(File.Exists(Sandbox.BackupOf(sandbox.Install + "a.dll")));
         }
 
         [Fact]

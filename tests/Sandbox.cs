@@ -22,6 +22,7 @@ namespace valrorel.tests
         public const string RunOnceKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
         public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Sandbox).Assembly.CodeBase).LocalPath), "../../../.."));
         public static readonly string ToolDir = Path.Combine(RepoRoot, "src/bin/Debug/net48");
+        public static readonly string Launcher = Path.Combine(RepoRoot, "stubs/launcher/bin/Debug/net48/launcher.exe");
         public static readonly string BackupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PCDr/tempRollBack");
         private static readonly string LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelvaTo/Installer/Logs/valrorel.log");
 
@@ -40,7 +41,7 @@ namespace valrorel.tests
             Directory.CreateDirectory(Install);
             foreach (string exe in new[] { "uaclauncher.exe", "applauncher.exe" })
             {
-                File.Copy(Path.Combine(RepoRoot, "stubs/launcher/bin/Debug/net48/launcher.exe"), Install + exe);
+                File.Copy(Launcher, Install + exe);
             }
             if (Directory.Exists(BackupDir))
             {
@@ -77,11 +78,19 @@ namespace valrorel.tests
         }
 
         /// <summary>
-        /// Writes the backup of a file: the tool restores it to its path in the backup folder, taken from the root.
+        /// Where the backup of a file stands: the tool restores it to its path in the backup folder, taken from the root.
+        /// </summary>
+        public static string BackupOf(string restoredPath)
+        {
+            return Path.Combine(BackupDir, restoredPath.TrimStart('/'));
+        }
+
+        /// <summary>
+        /// Writes the backup of a file.
         /// </summary>
         public static void Backup(string restoredPath, string content)
         {
-            string path = Path.Combine(BackupDir, restoredPath.TrimStart('/'));
+            string path = BackupOf(restoredPath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
         }

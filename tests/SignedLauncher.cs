@@ -33,7 +33,7 @@ namespace valrorel.tests
             Exec("makecert", "-r -n \"CN=Valrorel Test Root\" -sv root.pvk root.cer");
             Exec("makecert", "-n \"CN=Valrorel Test Signer\" -ic root.cer -iv root.pvk -eku 1.3.6.1.5.5.7.3.3 -sv signer.pvk signer.cer");
             Exec("cert2spc", "signer.cer signer.spc");
-            File.Copy(Path.Combine(Sandbox.RepoRoot, "stubs/launcher/bin/Debug/net48/launcher.exe"), Path.Combine(dir, "aulauncher.exe"));
+            File.Copy(Sandbox.Launcher, Path.Combine(dir, "aulauncher.exe"));
             Exec("signcode", "-spc signer.spc -v signer.pvk -a sha1 aulauncher.exe");
             Bytes = File.ReadAllBytes(Path.Combine(dir, "aulauncher.exe"));
 

@@ -47,7 +47,7 @@ namespace valrorel.tests
             Assert.Equal(Directory.GetFiles(tool).Select(Path.GetFileName), Directory.GetFiles(copy).Select(Path.GetFileName));
             Assert.Contains("Exiting.", Sandbox.Log);
             // Mono can't start the copy: it leaves the backslash that ends the copy's working folder unmapped.
-            Assert.True(File.Exists(Path.Combine(Sandbox.BackupDir, tool.TrimStart('/'), "helper.dll")));
+            Assert.True(File.Exists(Sandbox.BackupOf(tool + "/helper.dll")));
         }
     }
 }
