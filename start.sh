@@ -1,6 +1,7 @@
 #!/bin/bash
 # Starts the built valrorel.exe here as it runs on Windows: under Mono with MONO_IOMAP=all, on Xvfb
-# when no DISPLAY is set, with the reg.exe stand-in on PATH. Arguments go to valrorel.exe.
+# when no DISPLAY is set, with the reg.exe stand-in on PATH and the download server stand-in serving installer.url
+# while it runs. Arguments go to valrorel.exe.
 #   $VALROREL_HOME (default /tmp/valrorel) holds the registry and the install folder:
 #   home/       HOME: HKCU, and the log under home/.config/MelvaTo/Installer/Logs/
 #   machine/    MONO_REGISTRY_PATH: HKLM and HKCR
@@ -19,6 +20,6 @@ done
 printf 'Windows Registry Editor Version 5.00\n\n[HKEY_LOCAL_MACHINE\\SOFTWARE\\MelvaTo\\PCDr]\n"ProgRoot"="/.%s/"\n' "$root/install" > "$root/install.reg"
 mono "$here/stubs/reg/bin/Debug/net48/reg.exe" import "$root/install.reg"
 if [ -n "$DISPLAY" ]; then
-    exec mono "$here/src/bin/Debug/net48/valrorel.exe" "$@"
+    exec "$here/stubs/server/serve.sh" mono "$here/src/bin/Debug/net48/valrorel.exe" "$@"
 fi
-exec xvfb-run -a mono "$here/src/bin/Debug/net48/valrorel.exe" "$@"
+exec "$here/stubs/server/serve.sh" xvfb-run -a mono "$here/src/bin/Debug/net48/valrorel.exe" "$@"
