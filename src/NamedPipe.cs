@@ -132,9 +132,9 @@ namespace valrorel
 
         public void CreatePipeServer()
         {
+            // Only the system and the pipe's owner (S-1-3-4, owner rights) may open the pipe.
             System.Security.AccessControl.RawSecurityDescriptor rsd =
-                new System.Security.AccessControl.RawSecurityDescriptor(
-                System.Security.AccessControl.ControlFlags.DiscretionaryAclPresent, null, null, null, null);
+                new System.Security.AccessControl.RawSecurityDescriptor("D:(A;;GA;;;SY)(A;;GA;;;S-1-3-4)");
 
             SECURITY_ATTRIBUTES sa = new SECURITY_ATTRIBUTES();
             sa.nLength = Marshal.SizeOf(sa);
