@@ -17,6 +17,9 @@ namespace valrorel
         private readonly ResourceManager resources;
         private readonly RollbackUtility rollBackUtil = new RollbackUtility();
         private List<String> errors = new List<String>();
+        // Each download and each cancel takes the next number, so a download that ends after a
+        // cancel finds a newer number and leaves its result unused.
+        private volatile int downloadNumber;
         readonly HighContrastManager hcm = new HighContrastManager();
         FontFamily NormalFontFamily;
         FontFamily HeaderFontFamily;
@@ -500,6 +503,7 @@ namespace valrorel
 
         private void HandleRepairFailure()
         {
+            int download = ++downloadNumber;
             SetApplicationState(ApplicationState.DownloadInProgress);
             // The key for this failed install is the rollback root plus the utility's next
             // failed-install number. All outcome values below are written under it.
@@ -507,7 +511,13 @@ namespace valrorel
 
             try
             {
-                string folder = DownloadAULUtility.Download(resources, ref errors);
+                List<String> downloadErrors = new List<String>();
+                string folder = DownloadAULUtility.Download(resources, ref downloadErrors);
+                if (download != downloadNumber)
+                {
+                    return;
+                }
+                errors.AddRange(downloadErrors);
 
                 // Only the first download error is stored as the fail reason. The state check
                 // keeps a second report from being written once Error is already set, and a
@@ -661,8 +671,9 @@ namespace valrorel
                     rollBackUtil.Cancel();
                     break;
                 case ApplicationState.DownloadInProgress:
-                    // This changes the state to DownloadCancelled, which shows the reinstall
-                    // prompt.
+                    // The running download is told by its number that it was cancelled, and the
+                    // state changes to DownloadCancelled, which shows the reinstall prompt.
+                    downloadNumber++;
                     SetApplicationState(ApplicationState.DownloadCancelled);
                     break;
                 default:

@@ -71,20 +71,20 @@ namespace valrorel.tests
         }
 
         [Fact]
-        public void CancelShowsTheReinstallPromptAndALaterFailedDownloadKeepsTheFirstReason()
+        public void CancelShowsTheReinstallPromptAndACancelledDownloadLeavesItsResultUnused()
         {
-            // The cancelled download fails after the reinstall has failed, with a launcher of an earlier download left.
-            using (var server = new Server(Server.Status(500, 1500), Server.Status(404)))
+            // The first download succeeds, and the second fails, after each was cancelled; the third succeeds.
+            using (var server = new Server(Server.File(signed.Bytes, 1500), Server.Status(500, 1000), Server.File(signed.Bytes, 2000)))
             {
-                Sandbox sandbox = FailingRepair(server);
-                File.Copy(Sandbox.Launcher, Sandbox.TempDir + "aulauncher.exe");
-
-                string[] views = sandbox.Click("-repairautorun -showDownloadRequired",
-                                               "DownloadRequired=Yes,DownloadInProgress=No,DownloadCancelled=Yes,Error=No@3000");
+                string[] views = FailingRepair(server).Click("-repairautorun -showDownloadRequired",
+                                                             "DownloadRequired=Yes,DownloadInProgress=No,DownloadCancelled=Yes@2500,"
+                                                             + "DownloadInProgress=No,DownloadCancelled=Yes,DownloadInProgress=None");
 
                 Assert.Equal("DownloadCancelled" + View + "The download was cancelled. Reinstall now, or exit.|Reinstall|Exit|-|No|588x328", views[2]);
-                Assert.Equal("System.Net.WebException", Sandbox.GetValue(Registry.CurrentUser, Slot, "AULDownloadFailReason"));
-                Assert.Equal("False", Sandbox.GetValue(Registry.CurrentUser, Slot, "AULDownloadSuccess"));
+                Assert.Equal(6, views.Length); // the window went through every step before it closed
+                Assert.Equal("aulauncher.exe /rollbackfailed\n", Sandbox.WaitForFile(Sandbox.TempDir + "launched.txt"));
+                Assert.Equal("True", Sandbox.GetValue(Registry.CurrentUser, Slot, "AULDownloadSuccess"));
+                Assert.Null(Sandbox.GetValue(Registry.CurrentUser, Slot, "AULDownloadFailReason"));
             }
         }
     }
