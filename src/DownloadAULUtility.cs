@@ -46,12 +46,13 @@ namespace valrorel
                                 {
                                     using (var sr = new BinaryReader(stream))
                                     {
-                                        var img = sr.ReadBytes((int) response.ContentLength);
+                                        // A response without a length (-1, as when sent in chunks) is read to its end.
+                                        var img = response.ContentLength < 0 ? ReadToEnd(stream) : sr.ReadBytes((int) response.ContentLength);
                                         try
                                         {
                                             using (var fs = new FileStream(outputPath + "\\aulauncher.exe", FileMode.Create, FileAccess.Write))
                                             {
-                                                fs.Write(img, 0, (int) response.ContentLength);
+                                                fs.Write(img, 0, img.Length);
                                                 fs.Flush();
                                                 fs.Close();
                                             }
@@ -97,6 +98,15 @@ namespace valrorel
             }
             Logger.Instance.Info("Downloaded to " + outputPath);
             return outputPath;
+        }
+
+        private static byte[] ReadToEnd(Stream stream)
+        {
+            using (var memory = new MemoryStream())
+            {
+                stream.CopyTo(memory);
+                return memory.ToArray();
+            }
         }
     }
 }

@@ -32,7 +32,7 @@ namespace valrorel.tests
         [Fact]
         public void DownloadStartsTheSignedLauncherAndRecordsTheSuccess()
         {
-            using (var server = new Server(Server.File(signed.Bytes, 1000), Server.File(signed.Bytes)))
+            using (var server = new Server(Server.File(signed.Bytes, 1000), Server.File(signed.Bytes, 0, true)))
             {
                 string[] views = FailingRepair(server).Click("-repairautorun -showDownloadRequired", "DownloadRequired=Yes,DownloadInProgress=None");
 
@@ -40,7 +40,8 @@ namespace valrorel.tests
                 Assert.Equal("aulauncher.exe /rollbackfailed\n", Sandbox.WaitForFile(Sandbox.TempDir + "launched.txt"));
                 Assert.Equal("True", Sandbox.GetValue(Registry.CurrentUser, Slot, "AULDownloadSuccess"));
 
-                // Unattended, the download starts by itself and the launcher is told to stay silent too.
+                // Unattended, the download starts by itself, here of a file sent without a length, and the launcher is
+                // told to stay silent too.
                 Sandbox.Run(Path.Combine(FailingRepair(server).CopyTool(), "valrorel.exe"), "-st");
                 Assert.Equal("aulauncher.exe /rollbackfailed /silent\n", Sandbox.WaitForFile(Sandbox.TempDir + "launched.txt"));
             }

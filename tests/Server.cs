@@ -53,14 +53,18 @@ namespace valrorel.tests
         }
 
         /// <summary>
-        /// Sends the file after holding the request for the delay.
+        /// Sends the file after holding the request for the delay, with its length or in chunks without one.
         /// </summary>
-        public static Action<HttpListenerResponse> File(byte[] content, int delay = 0)
+        public static Action<HttpListenerResponse> File(byte[] content, int delay = 0, bool chunked = false)
         {
             return response =>
             {
                 Thread.Sleep(delay);
-                response.ContentLength64 = content.Length;
+                response.SendChunked = chunked;
+                if (!chunked)
+                {
+                    response.ContentLength64 = content.Length;
+                }
                 response.OutputStream.Write(content, 0, content.Length);
             };
         }
