@@ -59,27 +59,38 @@ namespace valrorel
                 return;
             var buffer = new byte[512];
 
-            var encoder = new ASCIIEncoding ();
-            var read = fs.Read (buffer, 0, buffer.Length);
-            if (read > 0)
+            // A client that breaks the pipe ends only its own exchange, and the stream is closed.
+            try
             {
-                var s = encoder.GetString (buffer, 0, read);
-                if ("isdailyscan\0"==s)
+                var encoder = new ASCIIEncoding ();
+                var read = fs.Read (buffer, 0, buffer.Length);
+                if (read > 0)
                 {
-                    var silent = Environment.CommandLine.Contains("silentenumeration");
-                    var x = silent ? "1" : "0";
-                    buffer = encoder.GetBytes (x);
-                    fs.Write (buffer, 0, 1);
+                    var s = encoder.GetString (buffer, 0, read);
+                    if ("isdailyscan\0"==s)
+                    {
+                        var silent = Environment.CommandLine.Contains("silentenumeration");
+                        var x = silent ? "1" : "0";
+                        buffer = encoder.GetBytes (x);
+                        fs.Write (buffer, 0, 1);
+                    }
                 }
-            }
-            else
-            {
-                buffer = encoder.GetBytes ("ok");
-                fs.Write (buffer, 0, 2);
-            }
+                else
+                {
+                    buffer = encoder.GetBytes ("ok");
+                    fs.Write (buffer, 0, 2);
+                }
 
-            fs.Flush ();
-            fs.Close ();
+                fs.Flush ();
+            }
+            catch (IOException e)
+            {
+                Program.LogGlobalException ("Pipe client", e);
+            }
+            finally
+            {
+                fs.Close ();
+            }
         }
     }
 }
