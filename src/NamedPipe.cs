@@ -47,9 +47,9 @@ namespace valrorel
         public string ReadStringFromPipe()
         {
             var buffer = new byte[BUFFER_SIZE];
-            stream.Read (buffer, 0, BUFFER_SIZE);
+            var read = stream.Read (buffer, 0, BUFFER_SIZE);
             var encoder = new ASCIIEncoding ();
-            return encoder.GetString (buffer);
+            return encoder.GetString (buffer, 0, read);
         }
     }
 
