@@ -94,6 +94,7 @@ namespace valrorel
         private const uint PIPE_TYPE_BYTE = 0;
         private const uint PIPE_UNLIMITED_INSTANCES = 255;
         private const uint NMPWAIT_WAIT_FOREVER = 0xFFFFFFFF;
+        private const int ERROR_PIPE_CONNECTED = 535;
 
         [StructLayout(LayoutKind.Sequential)]
         public class SECURITY_ATTRIBUTES
@@ -145,7 +146,7 @@ namespace valrorel
             Marshal.Copy(rsdArray, 0, sa.lpSecurityDescriptor, rsdArray.Length);
 
             pipeHandle = CreateNamedPipe(pipeName,
-               PIPE_ACCESS_DUPLEX | FILE_FLAG_OVERLAPPED, PIPE_WAIT,
+               PIPE_ACCESS_DUPLEX, PIPE_WAIT,
                PIPE_UNLIMITED_INSTANCES, 0,
                BUFFER_SIZE*2, NMPWAIT_WAIT_FOREVER, sa);
             
@@ -158,10 +159,12 @@ namespace valrorel
 
         public FileStream WaitForClient()
         {
+            // ConnectNamedPipe blocks until a client connects; one that connected before the call
+            // gives 0 with ERROR_PIPE_CONNECTED, and is connected too.
             int isConnected = ConnectNamedPipe (pipeHandle, IntPtr.Zero);
-            if (isConnected != 1)
+            if (isConnected != 1 && Marshal.GetLastWin32Error () != ERROR_PIPE_CONNECTED)
                 return null;
-            var fs = new FileStream(pipeHandle, FileAccess.ReadWrite, BUFFER_SIZE * 2, true);
+            var fs = new FileStream(pipeHandle, FileAccess.ReadWrite, BUFFER_SIZE * 2, false);
             return fs;
         }
     }
