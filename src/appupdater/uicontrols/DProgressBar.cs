@@ -82,7 +82,7 @@ namespace appupdater.uicontrols
                 }
                 else
                 {
-                    var val = Value*1.0/(Maximum - Minimum);
+                    var val = (Value - Minimum)*1.0/(Maximum - Minimum);
                     e.Graphics.FillRectangle(brush, 0, 0, (int) (Width*val), Height);
                 }
             }
