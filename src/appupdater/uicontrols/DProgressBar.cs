@@ -85,6 +85,7 @@ namespace appupdater.uicontrols
                     var val = (Value - Minimum)*1.0/(Maximum - Minimum);
                     e.Graphics.FillRectangle(brush, 0, 0, (int) (Width*val), Height);
                 }
+                brush.Dispose();
             }
                 // Catch the NRE here, to prevent a crash during Windows shutdown.
             catch
