@@ -11,6 +11,7 @@ namespace appupdater.uicontrols
         private bool _renderHighContast;
         private bool _draw;
         private int marquee;
+        private readonly Timer t = new Timer {Interval = 20};
 
         public bool CustomRender
         {
@@ -30,9 +31,15 @@ namespace appupdater.uicontrols
 
         public DProgressBar()
         {
-            var t = new Timer {Interval = 20};
             t.Tick += t_Tick;
             t.Start();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                t.Dispose();
+            base.Dispose(disposing);
         }
 
         private void t_Tick(object sender, EventArgs e)
