@@ -116,9 +116,13 @@ namespace valrorel
             SetButtonStyle(YesButton);
             SetButtonStyle(NoButton);
 
-            int barHeight = 24;
+            int barHeight;
 
-            int.TryParse(resources.GetSetting("skin.progress.height"), out barHeight);
+            // A missing or unreadable height keeps the default of 24.
+            if (!int.TryParse(resources.GetSetting("skin.progress.height"), out barHeight))
+            {
+                barHeight = 24;
+            }
 
             pBar.Height = barHeight;
             pBar.CustomRender = resources.GetSettingAsBool("skin.progress");
