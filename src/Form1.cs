@@ -474,9 +474,9 @@ namespace valrorel
             {
                 Logger.Instance.Info("RollBack successful.");
                 // After a good rollback the launcher is restarted with this tool's own arguments,
-                // minus the argument at index 0 (the executable path). "-repairautorun" and
-                // "-showDownloadRequired" are removed, so "-st -repairautorun" becomes "-st " for
-                // the launcher.
+                // minus the argument at index 0 (the executable path), and with any argument that
+                // holds a space in quotes. "-repairautorun" and "-showDownloadRequired" are
+                // removed, so "-st -repairautorun" becomes "-st " for the launcher.
                 if (!Environment.CommandLine.Contains("-noautolaunch"))
                 {
                     string cmdArgs = "";
@@ -488,7 +488,7 @@ namespace valrorel
                         {
                             cmdArgs += " ";
                         }
-                        cmdArgs += args[i];
+                        cmdArgs += args[i].Contains(" ") ? "\"" + args[i] + "\"" : args[i];
                     }
 
                     Logger.Instance.Info("Launching uaclauncher with args " + cmdArgs);

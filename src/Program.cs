@@ -115,7 +115,7 @@ namespace valrorel
             {
                 if (!string.IsNullOrEmpty (arguments))
                     arguments += " ";
-                arguments += args[i];
+                arguments += args[i].Contains (" ") ? "\"" + args[i] + "\"" : args[i];
             }
             RollbackUtility.StartProcess (InstallationDirectory, "uaclauncher.exe", arguments.Replace("-repairautorun", "") + " --norollback");
         }
