@@ -114,12 +114,13 @@ namespace valrorel
                 if (readerAtRollbackRoot == null) return "0";
                 List<string> previousRollbacks = readerAtRollbackRoot.SubKeys;
                 if (previousRollbacks.Count == 0) return "0";
+                // Shorter names sort first, so numbers sort by value: "9" before "10".
+                previousRollbacks.Sort((a, b) => a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b));
                 string lastRollbackStr = previousRollbacks[previousRollbacks.Count - 1];
                 int lastRollsbackInt;
                 if (!int.TryParse(lastRollbackStr, out lastRollsbackInt)) return "0";
                 // Keys are numbered 0..99 and wrap, so the 101st failure record reuses key "0".
-                // Example: the last subkey "99" gives (99 + 1) % 100 = 0. The last subkey in
-                // enumeration order is taken as the highest; no numeric sort is done.
+                // Example: the last subkey "99" gives (99 + 1) % 100 = 0.
                 return ((lastRollsbackInt + 1) % 100).ToString(CultureInfo.InvariantCulture);
             }
             catch (Exception exc)
