@@ -474,9 +474,8 @@ namespace valrorel
                         try
                         {
                             // Recreating an empty listOfNewInstalls.txt keeps the backup folder
-                            // non-empty and in place, so a later run can retry. The FileStream
-                            // returned here is never closed.
-                            File.Create(sourceBaseDir + @"\listOfNewInstalls.txt");
+                            // non-empty and in place, so a later run can retry.
+                            File.Create(sourceBaseDir + @"\listOfNewInstalls.txt").Dispose();
                         }
                         catch (Exception e)
                         {
