@@ -85,7 +85,7 @@ namespace valrorel
             }
             catch (IOException e)
             {
-                Program.LogGlobalException ("Pipe client", e);
+                Program.LogGlobalException ("Exception in pipe client", e);
             }
             finally
             {
