@@ -5,7 +5,7 @@ using Xunit;
 namespace valrorel.tests
 {
     /// <summary>
-    /// Jobs 7 to 9: after a failed repair, the download of a signed installer from the test server.
+    /// After a failed repair, the download of a signed installer from the test server.
     /// </summary>
     public class DownloadTests : IClassFixture<SignedLauncher>
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace valrorel.tests
 {
     /// <summary>
-    /// Jobs 1 and 2: a start with nothing to roll back hands on to the launcher.
+    /// A start with nothing to roll back hands on to the launcher.
     /// </summary>
     public class LaunchTests
     {

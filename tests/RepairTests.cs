@@ -6,7 +6,7 @@ using Xunit;
 namespace valrorel.tests
 {
     /// <summary>
-    /// Jobs 3 to 6 and 10: the repair window and the repair it runs, clicked through the test driver.
+    /// The repair window and the repair it runs, clicked through the test driver.
     /// </summary>
     public class RepairTests
     {

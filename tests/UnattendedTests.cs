@@ -7,7 +7,7 @@ using Xunit;
 namespace valrorel.tests
 {
     /// <summary>
-    /// Jobs 11 and 12: starts without a user, and the repair of the tool's own folder.
+    /// Starts without a user, and the repair of the tool's own folder.
     /// </summary>
     public class UnattendedTests
     {
