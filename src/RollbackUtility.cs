@@ -594,11 +594,11 @@ namespace valrorel
         #region RegHelpers
         /// <summary>
         /// Returns true only when every listed path was removed and the list file itself was
-        /// deleted. Here "problem" holds success: true means no failure so far.
+        /// deleted.
         /// </summary>
         private bool delNewFiles(string pathOfNewDelFile)
         {
-            bool problem = true;
+            bool success = true;
             string[] newFilesToDel = null;
             try
             {
@@ -610,17 +610,17 @@ namespace valrorel
                 WriteErrorToRegistry(@"Failed to read listOfNewInstalls.txt - UnauthorizedAccessException",
                                      @"Failed to read listOfNewInstalls.txt - UnauthorizedAccessException",
                                      "listOfNewInstalls.txt");
-                problem = false;
+                success = false;
             }
             catch (IOException e)
             {
                 Program.LogGlobalException(@"Read " + pathOfNewDelFile, e);
                 WriteErrorToRegistry(@"Failed to read listOfNewInstalls.txt - IOException",
                                      @"Failed to read listOfNewInstalls.txt - IOException", @"listOfNewInstalls.txt");
-                problem = false;
+                success = false;
             }
 
-            if (problem)
+            if (success)
             {
                 // Blank lines are skipped. The first failed deletion stops the loop, so later
                 // entries stay on disk.
@@ -640,7 +640,7 @@ namespace valrorel
                                 Program.LogGlobalException(@"Delete " + fullPath, e);
                                 WriteErrorToRegistry(@"Failed to delete new directory: " + fullPath + @" - UnauthorizedAccessException",
                                                      @"Failed to delete new directory - UnauthorizedAccessException", fullPath);
-                                problem = false;
+                                success = false;
                                 break;
                             }
                             catch (IOException e)
@@ -648,7 +648,7 @@ namespace valrorel
                                 Program.LogGlobalException(@"Delete " + fullPath, e);
                                 WriteErrorToRegistry(@"Failed to delete new directory: " + fullPath + @" - IOException",
                                                      @"Failed to delete new directory - IOException", fullPath);
-                                problem = false;
+                                success = false;
                                 break;
                             }
                         }
@@ -670,7 +670,7 @@ namespace valrorel
                                 }
                                 else
                                 {
-                                    problem = false;
+                                    success = false;
                                     break;
                                 }
                                 // Delete toolbar after a reboot
@@ -687,7 +687,7 @@ namespace valrorel
                                     Program.LogGlobalException(@"Delete " + fullPath, e);
                                     WriteErrorToRegistry(@"Failed to delete new file: " + fullPath + @" - UnauthorizedAccessException",
                                                          @"Failed to delete new file - UnauthorizedAccessException", fullPath);
-                                    problem = false;
+                                    success = false;
                                     break;
                                 }
                                 catch (IOException e)
@@ -695,7 +695,7 @@ namespace valrorel
                                     Program.LogGlobalException(@"Delete " + fullPath, e);
                                     WriteErrorToRegistry(@"Failed to delete new file: " + fullPath + @" - IOException",
                                                          @"Failed to delete new file - IOException", fullPath);
-                                    problem = false;
+                                    success = false;
                                     break;
                                 }
                             }
@@ -704,7 +704,7 @@ namespace valrorel
                 }
             }
 
-            if (problem == false)
+            if (success == false)
             {
                 return false;
             }
@@ -719,7 +719,7 @@ namespace valrorel
                 WriteErrorToRegistry(@"Failed to delete listOfNewInstalls.txt after successfull removals - UnauthorizedAccessException",
                                      @"Failed to delete listOfNewInstalls.txt after successfull removals - UnauthorizedAccessException",
                                      "listOfNewInstalls.txt");
-                problem = false;
+                success = false;
             }
             catch (IOException e)
             {
@@ -727,18 +727,17 @@ namespace valrorel
                 WriteErrorToRegistry(@"Failed to delete listOfNewInstalls.txt after successfull removals - IOException",
                                      @"Failed to delete listOfNewInstalls.txt after successfull removals - IOException",
                                      "listOfNewInstalls.txt");
-                problem = false;
+                success = false;
             }
-            return problem;
+            return success;
         }
 
         /// <summary>
-        /// Returns true on success; "problem" holds success here. The .reg file is deleted only
-        /// after reg.exe exits with 0.
+        /// Returns true on success. The .reg file is deleted only after reg.exe exits with 0.
         /// </summary>
         private bool importRegFromFile(string regFilePath)
         {
-            bool problem = true;
+            bool success = true;
             string importSwitch = "import \"" + regFilePath + "\"";
             ProcessStartInfo startInfo = new ProcessStartInfo("reg.exe", importSwitch);
             startInfo.RedirectStandardOutput = true;
@@ -765,7 +764,7 @@ namespace valrorel
                         WriteErrorToRegistry(@"Failed to delete .reg: " + regFilePath + @" - UnauthorizedAccessException",
                                              @"Failed to delete .reg file after successful import - UnauthorizedAccessException",
                                              regFilePath);
-                        problem = false;
+                        success = false;
                     }
                     catch (IOException e)
                     {
@@ -773,7 +772,7 @@ namespace valrorel
                         WriteErrorToRegistry(@"Failed to delete .reg: " + regFilePath + @" - IOException",
                                              @"Failed to delete .reg file after successful import - IOException",
                                              regFilePath);
-                        problem = false;
+                        success = false;
                     }
                 }
                 else
@@ -782,15 +781,15 @@ namespace valrorel
 
                     WriteErrorToRegistry(@"Failed to import .reg: " + regFilePath + @" Exit code: " + newProc.ExitCode,
                                             "Failed to import .reg file.", regFilePath);
-                    problem = false;
+                    success = false;
                 }
             }
             else
             {
                 WriteErrorToRegistry("Failed to launch reg.exe", "Failed to launch reg.exe", "reg.exe");
-                problem = false;
+                success = false;
             }
-            return problem;
+            return success;
         }
         #endregion
 
