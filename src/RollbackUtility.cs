@@ -350,7 +350,7 @@ namespace valrorel
                         // Hashing happens before the copy so the copied file can be compared
                         // against the backup byte for byte. On a read error the hash is empty and
                         // problem is set.
-                        string prevMD5 = GetSHA512HashFromFile(filePath, ref problem);
+                        string prevHash = GetSHA512HashFromFile(filePath, ref problem);
                         if(problem)
                         {
                             break;
@@ -405,16 +405,15 @@ namespace valrorel
                             break;
                         }
 
-                        string newMD5 = GetSHA512HashFromFile(destBaseDir + backupFileShorterPath, ref problem);
+                        string newHash = GetSHA512HashFromFile(destBaseDir + backupFileShorterPath, ref problem);
                         if (problem)
                         {
                             break;
                         }
 
-                        // The names say MD5, but both values are SHA-512 results from
-                        // GetSHA512HashFromFile. The backup file is deleted only after a match, so
-                        // a failed run leaves the unrestored backups for the next attempt.
-                        if (prevMD5 == newMD5)
+                        // The backup file is deleted only after the hashes match, so a failed run
+                        // leaves the unrestored backups for the next attempt.
+                        if (prevHash == newHash)
                         {
                             try
                             {
@@ -543,13 +542,13 @@ namespace valrorel
         #region Safety checks
 
         /// <summary>
-        /// Despite md5 naming, this returns the SHA-512 digest turned into a string by ASCII
-        /// decoding. Bytes of 0x80 and above all become '?', so two different digests can compare
-        /// equal. The result is used only for equality checks.
+        /// Returns the SHA-512 digest turned into a string by ASCII decoding. Bytes of 0x80 and
+        /// above all become '?', so two different digests can compare equal. The result is used
+        /// only for equality checks.
         /// </summary>
         private string GetSHA512HashFromFile(string fileName, ref bool errSet)
         {
-            string md5 = "";
+            string hashString = "";
             try
             {
                 byte[] bytes = File.ReadAllBytes(fileName);
@@ -570,7 +569,7 @@ namespace valrorel
                     }
                     byte[] hash = hashcode.ComputeHash(bytes);
                     ASCIIEncoding encoding = new ASCIIEncoding();
-                    md5 = encoding.GetString(hash);
+                    hashString = encoding.GetString(hash);
                 }
             }
             catch (UnauthorizedAccessException exception)
@@ -587,7 +586,7 @@ namespace valrorel
                                      @"Failed to open file to get MD5. - IOException", fileName);
                 errSet = true;
             }
-            return md5;
+            return hashString;
         }
         #endregion
 
@@ -1034,7 +1033,7 @@ namespace valrorel
             }
             foreach (String filePath in files)
             {
-                string prevMD5 = GetSHA512HashFromFile(filePath, ref problem);
+                string prevHash = GetSHA512HashFromFile(filePath, ref problem);
                 if (problem)
                     return false;
 
@@ -1054,11 +1053,11 @@ namespace valrorel
                     return false;
                 }
 
-                string newMD5 = GetSHA512HashFromFile((toPath + backupFileShorterPath), ref problem);
+                string newHash = GetSHA512HashFromFile((toPath + backupFileShorterPath), ref problem);
                 if (problem)
                     return false;
 
-                if (newMD5 != prevMD5)
+                if (newHash != prevHash)
                 {
                     WriteErrorToRegistry(@"MD5 after copy to temp does not match: " + filePath,
                                          @"MD5 after copy to temp does not match", filePath);
