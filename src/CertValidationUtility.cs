@@ -121,8 +121,7 @@ namespace valrorel
 
             if (timestampUTC == DateTime.MinValue) return true; // No timestamp, and chain validaion passed already
 
-            var now = cert.NotBefore;
-            if (now.ToUniversalTime() < timestampUTC)
+            if (cert.NotBefore.ToUniversalTime() < timestampUTC)
                 return cert.NotAfter.ToUniversalTime() > timestampUTC;
             return false; // Cert is created after the timestamp, so it is invalid
 

@@ -82,8 +82,8 @@ namespace valrorel
             var r = RegistryReader.Open (appupdatercommon.utilities.Registry.Hive.LocalMachine, RollbackUtility.RollbackRegRoot);
             if (r != null)
             {
-                var so = r.Read ("CleanUp", (object)null);
-                if (so != null)
+                var cleanUp = r.Read ("CleanUp", (object)null);
+                if (cleanUp != null)
                 {
                     Logger.Instance.Info("CleanUp registry present.");
                     return true;

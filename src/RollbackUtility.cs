@@ -308,8 +308,8 @@ namespace valrorel
                         {
                             //We are repairing healer itself, need to launch from temp dir.
                             Logger.Instance.Info(@"Found rollback healer to repair, copying repair utility to temp");
-                            string toolbarTempStartupPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + @"\repair\");
-                            if (CopyFiles(Application.StartupPath, toolbarTempStartupPath))
+                            string tempStartupPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + @"\repair\");
+                            if (CopyFiles(Application.StartupPath, tempStartupPath))
                             {
                                 Logger.Instance.Info(@"Successfully copied repair utility to Temp, about to run from there.");
 
@@ -332,7 +332,7 @@ namespace valrorel
                                 }
                                 cmdLine += " -repairautorun -showDownloadRequired";
 
-                                StartProcess(toolbarTempStartupPath, @"valrorel.exe", cmdLine);
+                                StartProcess(tempStartupPath, @"valrorel.exe", cmdLine);
                                 Logger.Instance.Info("Exiting.");
                                 // The process ends here. Nothing later in this rollback runs, and
                                 // the relaunched copy starts the walk again.

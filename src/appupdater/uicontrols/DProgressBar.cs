@@ -11,7 +11,7 @@ namespace appupdater.uicontrols
         private bool _renderHighContast;
         private bool _draw;
         private int marquee;
-        private readonly Timer t = new Timer {Interval = 20};
+        private readonly Timer marqueeTimer = new Timer {Interval = 20};
 
         public bool CustomRender
         {
@@ -31,18 +31,18 @@ namespace appupdater.uicontrols
 
         public DProgressBar()
         {
-            t.Tick += t_Tick;
-            t.Start();
+            marqueeTimer.Tick += marqueeTimer_Tick;
+            marqueeTimer.Start();
         }
 
         protected override void Dispose(bool disposing)
         {
             if (disposing)
-                t.Dispose();
+                marqueeTimer.Dispose();
             base.Dispose(disposing);
         }
 
-        private void t_Tick(object sender, EventArgs e)
+        private void marqueeTimer_Tick(object sender, EventArgs e)
         {
             if (Style != ProgressBarStyle.Marquee) return;
             marquee += 20;
