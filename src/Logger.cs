@@ -17,7 +17,7 @@ namespace valrorel
                     lock (syncRoot)
                     {
                         if (instance == null)
-                            instance = new Logger ("valrorel", (ErrorLevel)75);
+                            instance = new Logger ("valrorel", ErrorLevel.Info);
                     }
                 }
 
