@@ -22,15 +22,12 @@ namespace valrorel
 
             var certStore = new X509Store(store, location);
 
-            X509Certificate2 cert;
             try
             {
                 certStore.Open(OpenFlags.OpenExistingOnly);
 
-                var certificateEnumerator = certStore.Certificates.GetEnumerator();
-                while (certificateEnumerator.MoveNext())
+                foreach (X509Certificate2 cert in certStore.Certificates)
                 {
-                    cert = certificateEnumerator.Current;
                     certificates.Add(cert);
                 }
             }
@@ -76,14 +73,12 @@ namespace valrorel
         /// <returns></returns>
         public static bool IsSigned(string filename)
         {
-            X509Certificate cert = null;
             try
             {
-                cert = X509Certificate.CreateFromSignedFile(filename);
+                X509Certificate cert = X509Certificate.CreateFromSignedFile(filename);
 
                 var timeStampUTC = WinCrypt.GetTimestamp(filename);
-                var c2 = new X509Certificate2(cert);
-                if (VerifyCert(c2, timeStampUTC))
+                if (VerifyCert(new X509Certificate2(cert), timeStampUTC))
                 {
                     return FindCertificateInStore(new X509Certificate2(cert));
                 }

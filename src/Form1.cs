@@ -312,8 +312,7 @@ namespace valrorel
 
         private static void errorLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            ProcessStartInfo sInfo = new ProcessStartInfo(e.Link.LinkData.ToString());
-            Process.Start(sInfo);
+            Process.Start(new ProcessStartInfo(e.Link.LinkData.ToString()));
         }
 
         private void Form1_Shown(object sender, EventArgs e)
@@ -397,7 +396,7 @@ namespace valrorel
         {
             // The division is done in double so that the ratio is not cut to 0 by integer division
             // before the multiply by 100. For example, 30 of 120 files gives 25.
-            setProgressBarValue((int)(100 * ((double)numFilesRolledBack / (double)startingFileCount)));
+            setProgressBarValue((int)(100 * ((double)numFilesRolledBack / startingFileCount)));
         }
 
         private void close(object arg)

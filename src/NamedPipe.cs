@@ -76,7 +76,7 @@ namespace valrorel
 
         public bool ConnectToPipe()
         {
-            pipeHandle = CreateFile(pipeName, GENERIC_READ | GENERIC_WRITE, (uint)0, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
+            pipeHandle = CreateFile(pipeName, GENERIC_READ | GENERIC_WRITE, 0, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
 
             if (pipeHandle.IsInvalid)
                 return false;
@@ -164,8 +164,7 @@ namespace valrorel
             int isConnected = ConnectNamedPipe (pipeHandle, IntPtr.Zero);
             if (isConnected != 1 && Marshal.GetLastWin32Error () != ERROR_PIPE_CONNECTED)
                 return null;
-            var fs = new FileStream(pipeHandle, FileAccess.ReadWrite, BUFFER_SIZE * 2, false);
-            return fs;
+            return new FileStream(pipeHandle, FileAccess.ReadWrite, BUFFER_SIZE * 2, false);
         }
     }
 }

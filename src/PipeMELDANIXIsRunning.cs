@@ -19,8 +19,7 @@ namespace valrorel
 
         public void StartAsync ()
         {
-            ThreadStart ts = ListenForClients;
-            listenerThread = new Thread (ts) {IsBackground = true, Name = "PipeMELDANIXIsRunning.listenerThread"};
+            listenerThread = new Thread (ListenForClients) {IsBackground = true, Name = "PipeMELDANIXIsRunning.listenerThread"};
             listenerThread.Start ();
         }
 
@@ -35,7 +34,6 @@ namespace valrorel
 
         public void ListenForClients ()
         {
-            ParameterizedThreadStart pts = HandleClient;
             while (!shouldClose)
             {
                 m_pipe.CreatePipeServer ();
@@ -43,7 +41,7 @@ namespace valrorel
                 if (!shouldClose)
                 {
                     if (fs != null)
-                        new Thread (pts).Start (fs);
+                        new Thread (HandleClient).Start (fs);
                 }
                 else if (fs != null)
                 {
@@ -70,8 +68,7 @@ namespace valrorel
                     if ("isdailyscan\0"==s)
                     {
                         var silent = Environment.CommandLine.Contains("silentenumeration");
-                        var x = silent ? "1" : "0";
-                        buffer = encoder.GetBytes (x);
+                        buffer = encoder.GetBytes (silent ? "1" : "0");
                         fs.Write (buffer, 0, 1);
                     }
                 }

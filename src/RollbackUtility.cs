@@ -520,19 +520,16 @@ namespace valrorel
             }
 
             //In case of any failure...
-            DateTime date1 = DateTime.Now.ToUniversalTime();
             // The failure record gets a UTC timestamp plus the versions read from the rollback
             // root, all under the slot chosen at the start of RollBack.
-            WriteReg(GetNextFailedRegPath(), @"Timestamp", date1.ToString("M/d/yyyy H:m:s"));
-            string prevVersionValue = @"PreviousVersion";
+            WriteReg(GetNextFailedRegPath(), @"Timestamp", DateTime.Now.ToUniversalTime().ToString("M/d/yyyy H:m:s"));
             string prevVersion = string.Empty;
-            string installVersionValue = @"InstallVersion";
             string installVersion = string.Empty;
             RegistryReader readerAtRollbackDoneRoot = appupdatercommon.utilities.RegistryReader.Open(Registry.Hive.HiveCurrentUser, RollbackRegRoot);
             if (readerAtRollbackDoneRoot != null)
             {
-                prevVersion = readerAtRollbackDoneRoot.Read<string>(prevVersionValue, "");
-                installVersion = readerAtRollbackDoneRoot.Read<string>(installVersionValue, "");
+                prevVersion = readerAtRollbackDoneRoot.Read<string>(@"PreviousVersion", "");
+                installVersion = readerAtRollbackDoneRoot.Read<string>(@"InstallVersion", "");
             }
             WriteReg(GetNextFailedRegPath(), @"PreviousVersion", prevVersion);
             WriteReg(GetNextFailedRegPath(), @"InstallVersion", installVersion);
@@ -930,8 +927,8 @@ namespace valrorel
             RegistryReader readerAtRoot = RegistryReader.Open(Registry.Hive.HiveCurrentUser, InstallRegRoot);
 
             //Get toolbar
-            string toolbarFileName = readerAtRoot?.Read<string>("ToolbarDll", (string)null);
-            string progRoot = readerAtRoot?.Read<string>("ProgRoot", (string)null);
+            string toolbarFileName = readerAtRoot?.Read<string>("ToolbarDll", null);
+            string progRoot = readerAtRoot?.Read<string>("ProgRoot", null);
             Logger.Instance.Info("Installing toolbar located at: " + progRoot + toolbarFileName);
 
             // Missing ToolbarDll or ProgRoot values count as success with nothing to install. The
